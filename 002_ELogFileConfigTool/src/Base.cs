@@ -88,6 +88,15 @@ namespace ELogFileConfigTool
         }
 
         /// <summary>
+        /// Returns the path up to and including its last backslash, so "C:\Prog\2.9\Bin" gives
+        /// "C:\Prog\2.9\" and a path ending with a backslash gives itself.
+        /// </summary>
+        public static string getFilePath(string sPath)
+        {
+            return sPath.Substring(0, sPath.LastIndexOf('\\') + 1);
+        }
+
+        /// <summary>
         /// The variant bin path wins when it is non-empty. Returns a fixed folder for the
         /// "Developer" modifier, the %PUBLIC% fallback when no station cache file exists, or else
         /// the LogFilePath found in that cache. Errors propagate to the caller.
