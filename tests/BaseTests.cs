@@ -1,5 +1,6 @@
 using ELogFileConfigTool;
 using System;
+using System.IO;
 using Xunit;
 
 namespace Tests
@@ -30,6 +31,8 @@ namespace Tests
             Assert.Equal("", Base.Instance.getStringSetting(sFile, "C.B"));
             Assert.Equal("", Base.Instance.getStringSetting(sFile, "A.D"));
             Assert.Equal("", Base.Instance.getStringSetting(sFile + ".missing", "A.C"));
+            // The file is closed after each read, so it can be written again.
+            File.WriteAllText(sFile, "<Settings/>");
         }
 
         [Fact]
@@ -95,21 +98,23 @@ namespace Tests
         [Fact]
         public void SystemConfiguration_LastUsedConfigurationOverridesPaths()
         {
+            Environment.SetEnvironmentVariable("ELOG_INNER", "/data");
             m_installation.writeSettings("VARIANT/CFG/install.xml",
+                "INSTALL.SYSTEM.PATH.DATA.EPLAN_DATA_1=/eplandata",
                 "INSTALL.SYSTEM.PATH.XML.COMPANY=/company",
                 "INSTALL.SYSTEM.SystemConfiguration.Path=$(CFG)");
             m_installation.writeSettings("VARIANT/CFG/SystemConfiguration.xml",
                 "INSTALL.SYSTEM.Configuration.SystemConfiguration.LastUsed=Test",
                 "INSTALL.SYSTEM.Configuration.SystemConfiguration.Other.Data.CompanySettingsPath=/other",
                 "INSTALL.SYSTEM.Configuration.SystemConfiguration.Test.Data.UserSettingsPath=$(EPLAN)\\U",
-                "INSTALL.SYSTEM.Configuration.SystemConfiguration.Test.Data.StationSettingsPath=/s",
-                "INSTALL.SYSTEM.Configuration.SystemConfiguration.Test.Data.CompanySettingsPath=/c");
+                "INSTALL.SYSTEM.Configuration.SystemConfiguration.Test.Data.StationSettingsPath=%ELOG_INNER%\\s",
+                "INSTALL.SYSTEM.Configuration.SystemConfiguration.Test.Data.CompanySettingsPath=$(EPLAN_DATA)\\c");
 
             SystemConfiguration systemConfiguration = new SystemConfiguration(m_installation.Root + "\\VARIANT\\BIN");
 
-            Assert.Equal("/c", systemConfiguration.sPathToCompanyDB);
+            Assert.Equal("/eplandata\\c", systemConfiguration.sPathToCompanyDB);
             Assert.Equal(m_installation.Root + "\\U", systemConfiguration.sPathToUserDB);
-            Assert.Equal("/s", systemConfiguration.sPathToStationDB);
+            Assert.Equal("/data\\s", systemConfiguration.sPathToStationDB);
         }
     }
 }

@@ -110,6 +110,14 @@ namespace Tests
             string[] aFiles = Directory.GetFiles(m_sFolder, "*.csv");
             Assert.Single(aFiles);
             Assert.Matches(@"^log_\d{8}_\d{6}\.csv$", Path.GetFileName(aFiles[0]));
+
+            // A source without ".eldb" keeps its database too.
+            string sOther = Path.Combine(m_sFolder, "other.db");
+            File.Move(sSource, sOther);
+            runBrareLor("/q", sOther);
+
+            Assert.Equal("SQLite format 3", File.ReadAllText(sOther).Substring(0, 15));
+            Assert.Single(Directory.GetFiles(m_sFolder, "other_*.csv"));
         }
 
         [Fact]

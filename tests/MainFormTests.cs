@@ -117,6 +117,29 @@ namespace Tests
         }
 
         [Fact]
+        public void MemoryDump_EnablingOverExistingKeyWritesAllKeys()
+        {
+            localMachine().CreateSubKey(LocalDumps + "QUADATO.exe").Close();
+
+            using (MainForm form = new MainForm(m_installation.Root + "\\PLATFORM\\BIN", ""))
+            {
+                MemoryDump memoryDump = new MemoryDump(form, 3);
+                Assert.True(memoryDump.Enabled);
+
+                memoryDump.Enabled = true;
+
+                Assert.DoesNotContain("Exception: ", output(form));
+                foreach (string sKey in DumpKeys)
+                {
+                    using (RegistryKey key = localMachine().OpenSubKey(LocalDumps + sKey))
+                    {
+                        Assert.Equal(3, key.GetValue("DumpCount"));
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void AttachDebugger_WithoutQuadatoShowsErrorAndEmptiesOutputFolder()
         {
             string sOutputFolder = Path.GetTempPath() + "EMemoryDump/AttachDebugger";

@@ -37,10 +37,9 @@ namespace BrareLor
                     executeScript = false;
 
                     source = args.Length > 1 ? args[1] : "";
-                    // The default target is the source with ".eldb" replaced by a timestamped
-                    // ".csv" name; if the source lacks ".eldb", the target equals the source and
-                    // the database file would be overwritten.
-                    target = source.Replace(".eldb", "_" + timeStamp + ".csv");
+                    // The default target is the source with its extension, such as ".eldb",
+                    // replaced by a timestamped ".csv" name, so it never equals the source.
+                    target = Path.ChangeExtension(source, null) + "_" + timeStamp + ".csv";
                     if (args.Length > 2)
                     {
                         target = args[2];
@@ -49,7 +48,7 @@ namespace BrareLor
                 else
                 {
                     source = args[0];
-                    target = source.Replace(".eldb", "_" + timeStamp + ".csv");
+                    target = Path.ChangeExtension(source, null) + "_" + timeStamp + ".csv";
                     if (args.Length > 1)
                     {
                         target = args[1];
@@ -248,10 +247,10 @@ namespace BrareLor
                             v = currentMessage[h];
                         }
                         // Values containing a separator or line break are wrapped in quotes;
-                        // embedded quote characters are written unchanged.
+                        // embedded quote characters are then doubled.
                         if (v.Contains(";") || v.Contains("\n"))
                         {
-                            v = "\"" + v + "\"";
+                            v = "\"" + v.Replace("\"", "\"\"") + "\"";
                         }
                         if (i > 0)
                         {

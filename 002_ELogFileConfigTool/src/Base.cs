@@ -34,13 +34,14 @@ namespace ELogFileConfigTool
         public string getStringSetting(string sFileName, string sSettingPath)
         {
             string sSetting = "";
+            XmlTextReader xmlReader = null;
             try
             {
                 string[] aSettingPath = new string[] { };
                 int nSettingPathPart = 0;
                 int nSettingPathSize = splitSettingPath(sSettingPath, ref aSettingPath);
                
-                XmlTextReader xmlReader = new XmlTextReader(sFileName);
+                xmlReader = new XmlTextReader(sFileName);
                 // Keeps the reader from fetching DTDs or other external resources referenced by
                 // the file.
                 xmlReader.XmlResolver = null;
@@ -78,6 +79,13 @@ namespace ELogFileConfigTool
                 }
             }
             catch { }
+            finally
+            {
+                if (xmlReader != null)
+                {
+                    xmlReader.Close();
+                }
+            }
             return sSetting;
         }
 
@@ -104,6 +112,7 @@ namespace ELogFileConfigTool
         public string determineEplLogFileDirectory(string sVariantBinPath, string sPlatformBinPath)
         {
             string sLogFileDirectoryRet = string.Empty;
+            StreamReader fileReader = null;
 
             try
             {
@@ -166,7 +175,7 @@ namespace ELogFileConfigTool
 
                 string sline = String.Empty;
                 string sSearch = "<SystemMessages LogFilePath=";
-                StreamReader fileReader = new StreamReader(stationPath + "\\" + sCacheFileName);
+                fileReader = new StreamReader(stationPath + "\\" + sCacheFileName);
                 while ((sline = fileReader.ReadLine()) != null)
                 {
                     sline = sline.Trim();
@@ -191,6 +200,13 @@ namespace ELogFileConfigTool
             catch (Exception e)
             {
                 throw e;
+            }
+            finally
+            {
+                if (fileReader != null)
+                {
+                    fileReader.Close();
+                }
             }
         }
 

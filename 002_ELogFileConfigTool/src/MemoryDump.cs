@@ -58,9 +58,10 @@ namespace ELogFileConfigTool
                 {
                     try
                     {
-                        // The three keys are created only while the QUADATO.exe key is not held
-                        // yet. CreateSubKey opens an existing key writable rather than failing.
-                        if(m_regKeySystemMemoryDump == null)
+                        // The three keys are created while they are not all held writable yet;
+                        // this replaces the getter's read-only QUADATO.exe key. CreateSubKey opens
+                        // an existing key writable rather than failing.
+                        if(m_regKeySystemMemoryDump == null || m_regKeySystemMemoryDumpW3u == null)
                         {
                             m_regKeySystemMemoryDump = RegistryKey.OpenBaseKey(
                                 RegistryHive.LocalMachine, RegistryView.Registry64).
@@ -113,11 +114,11 @@ namespace ELogFileConfigTool
                     // remove the information from the registry
                     try
                     {
-                        // DeleteSubKeyTree throws ArgumentException when the key is absent, so a
-                        // missing QUADATO.exe key also skips the W3UD and W3U deletions.
+                        // DeleteSubKeyTree throws ArgumentException when a W3UD or W3U key is
+                        // absent; a missing QUADATO.exe key is passed over.
                         RegistryKey.OpenBaseKey(
                             RegistryHive.LocalMachine, RegistryView.Registry64).
-                            DeleteSubKeyTree(m_sSubkeyPath);
+                            DeleteSubKeyTree(m_sSubkeyPath, false);
                         if (m_regKeySystemMemoryDump != null)
                         {
                             m_regKeySystemMemoryDump.Close();

@@ -98,6 +98,7 @@ namespace ELogFileConfigTool
                 // The keys are built from the LastUsed name, so each configuration keeps its own
                 // Data subtree.
                 string strPath = Base.Instance.getStringSetting(sSystemConfiguration, "INSTALL.SYSTEM.Configuration.SystemConfiguration." + sSystemConfigurationLastUsed + ".Data.UserSettingsPath");
+                strPath = strPath.Replace("$(EPLAN_DATA)", sEplanData);
                 if (strPath.Contains("$(EPLAN)"))
                 {
                     var trimChar = '\\';
@@ -106,10 +107,10 @@ namespace ELogFileConfigTool
                     strPath = strPath.Replace("$(EPLAN)", sEplanInstallPath);
                 }
 
-                // These override paths get only $(EPLAN) replaced: no $(EPLAN_DATA) substitution
-                // and no environment expansion.
-                sPathToUserDB = strPath;
+                // These override paths are resolved as the install.xml paths are.
+                sPathToUserDB = Base.Instance.resolveEnvPath(strPath);
                 strPath = Base.Instance.getStringSetting(sSystemConfiguration, "INSTALL.SYSTEM.Configuration.SystemConfiguration." + sSystemConfigurationLastUsed + ".Data.StationSettingsPath");
+                strPath = strPath.Replace("$(EPLAN_DATA)", sEplanData);
                 if (strPath.Contains("$(EPLAN)"))
                 {
                     var trimChar = '\\';
@@ -118,8 +119,9 @@ namespace ELogFileConfigTool
                     strPath = strPath.Replace("$(EPLAN)", sEplanInstallPath);
                 }
 
-                sPathToStationDB = strPath;
+                sPathToStationDB = Base.Instance.resolveEnvPath(strPath);
                 strPath = Base.Instance.getStringSetting(sSystemConfiguration, "INSTALL.SYSTEM.Configuration.SystemConfiguration." + sSystemConfigurationLastUsed + ".Data.CompanySettingsPath");
+                strPath = strPath.Replace("$(EPLAN_DATA)", sEplanData);
                 if (strPath.Contains("$(EPLAN)"))
                 {
                     var trimChar = '\\';
@@ -128,7 +130,7 @@ namespace ELogFileConfigTool
                     strPath = strPath.Replace("$(EPLAN)", sEplanInstallPath);
                 }
 
-                sPathToCompanyDB = strPath;
+                sPathToCompanyDB = Base.Instance.resolveEnvPath(strPath);
             }
         }
     }
