@@ -26,7 +26,7 @@ namespace BrareLor
 
             string source = "";
             string target = "";
-            bool executeScript = true;
+            bool openTarget = true;
 
             if (args.Length > 0)
             {
@@ -34,7 +34,7 @@ namespace BrareLor
                 // afterwards.
                 if (args[0].Equals("/q"))
                 {
-                    executeScript = false;
+                    openTarget = false;
 
                     source = args.Length > 1 ? args[1] : "";
                     // The default target is the source with its extension, such as ".eldb",
@@ -146,7 +146,7 @@ namespace BrareLor
             string headerAll = "";
             Dictionary<int, string> columns = new Dictionary<int, string>();
             Dictionary<int, Dictionary<int, string>> header = new Dictionary<int, Dictionary<int, string>>();
-            int l = 0;
+            int columnCount = 0;
             foreach (int version in schemes.Keys)
             {
                 Dictionary<int, string> headerScheme = new Dictionary<int, string>();
@@ -155,11 +155,11 @@ namespace BrareLor
                 {
                     // Merges every scheme's header into one column list in first-seen order, so a
                     // name shared by several versions becomes a single output column. For example,
-                    // "Id;Time" then "Id;Text" gives "Id;Time;Text" with l = 3.
+                    // "Id;Time" then "Id;Text" gives "Id;Time;Text" with columnCount = 3.
                     if (!columns.ContainsValue(h))
                     {
-                        columns[l] = h;
-                        if (l > 0)
+                        columns[columnCount] = h;
+                        if (columnCount > 0)
                         {
                             headerAll += ";" + h;
                         }
@@ -167,10 +167,10 @@ namespace BrareLor
                         {
                             headerAll += h;
                         }
-                        l++;
+                        columnCount++;
                     }
-                    // The position index is per scheme, unlike l, which counts distinct names
-                    // across all schemes.
+                    // The position index is per scheme, unlike columnCount, which counts distinct
+                    // names across all schemes.
                     headerScheme[i] = h;
                     i++;
                 }
@@ -236,9 +236,9 @@ namespace BrareLor
                         }
                     }
                     string line = "";
-                    // Every row has exactly l cells in the merged header order, whatever scheme
-                    // produced it.
-                    for (int i = 0; i < l; i++)
+                    // Every row has exactly columnCount cells in the merged header order, whatever
+                    // scheme produced it.
+                    for (int i = 0; i < columnCount; i++)
                     {
                         string h = columns[i];
                         string v = "";
@@ -284,7 +284,7 @@ namespace BrareLor
 
             Console.Out.WriteLine("Converting '" + source + "' to '" + target + "' finished.");
 
-            if (executeScript)
+            if (openTarget)
             {
                 Console.Out.WriteLine("Opening '" + target + "' ...");
                 // Opens the file with the program associated with its extension by the shell.
