@@ -141,8 +141,7 @@ namespace ELogFileConfigTool
                 if (string.Compare(InstallAfApplicationModifier, "Developer") == 0)
                 {
                     //Developer
-                    string sDeveloperFolder = @"C:\Users\Public\QUADATO\Developer";
-                    return sDeveloperFolder;
+                    return @"C:\Users\Public\QUADATO\Developer";
                 }
 
                 //Station
