@@ -23,10 +23,9 @@ namespace ELogFileConfigTool
         /// <param name="strVariantBinPath">VariantBin directory path.</param>
         public SystemConfiguration(string strVariantBinPath)
         {
-            string sApExePath = strVariantBinPath;
             // Config database folder is the CFG folder beside the VariantBin path, as returned by
             // Base.getFilePath.
-            sDatabasePath = Base.getFilePath(sApExePath) + "CFG";
+            sDatabasePath = Base.getFilePath(strVariantBinPath) + "CFG";
             sInstallXml = sDatabasePath + "\\install.xml";
 
             // The URI is built only to test for a UNC path; a relative or malformed path throws
@@ -50,7 +49,7 @@ namespace ELogFileConfigTool
             if (sPathToCompanyDB.Contains("$(EPLAN)"))
             {
                 var trimChar = '\\';
-                var sPathToBIN = Base.getFilePath(sApExePath).TrimEnd(trimChar);
+                var sPathToBIN = Base.getFilePath(strVariantBinPath).TrimEnd(trimChar);
                 // Two getFilePath calls walk up two levels from the VariantBin path: first to the
                 // bin folder, then to the install folder that $(EPLAN) stands for. Trailing
                 // backslashes are trimmed so each call takes the parent instead of the same
@@ -66,7 +65,7 @@ namespace ELogFileConfigTool
             if (sPathToUserDB.Contains("$(EPLAN)"))
             {
                 var trimChar = '\\';
-                var sPathToBIN = Base.getFilePath(sApExePath).TrimEnd(trimChar);
+                var sPathToBIN = Base.getFilePath(strVariantBinPath).TrimEnd(trimChar);
                 var sEplanInstallPath = Base.getFilePath(sPathToBIN).TrimEnd(trimChar);
                 sPathToUserDB = sPathToUserDB.Replace("$(EPLAN)", sEplanInstallPath);
             }
@@ -77,7 +76,7 @@ namespace ELogFileConfigTool
             if (sPathToStationDB.Contains("$(EPLAN)"))
             {
                 var trimChar = '\\';
-                var sPathToBIN = Base.getFilePath(sApExePath).TrimEnd(trimChar);
+                var sPathToBIN = Base.getFilePath(strVariantBinPath).TrimEnd(trimChar);
                 var sEplanInstallPath = Base.getFilePath(sPathToBIN).TrimEnd(trimChar);
                 sPathToStationDB = sPathToStationDB.Replace("$(EPLAN)", sEplanInstallPath);
             }
@@ -102,7 +101,7 @@ namespace ELogFileConfigTool
                 if (strPath.Contains("$(EPLAN)"))
                 {
                     var trimChar = '\\';
-                    var sPathToBIN = Base.getFilePath(sApExePath).TrimEnd(trimChar);
+                    var sPathToBIN = Base.getFilePath(strVariantBinPath).TrimEnd(trimChar);
                     var sEplanInstallPath = Base.getFilePath(sPathToBIN).TrimEnd(trimChar);
                     strPath = strPath.Replace("$(EPLAN)", sEplanInstallPath);
                 }
@@ -114,7 +113,7 @@ namespace ELogFileConfigTool
                 if (strPath.Contains("$(EPLAN)"))
                 {
                     var trimChar = '\\';
-                    var sPathToBIN = Base.getFilePath(sApExePath).TrimEnd(trimChar);
+                    var sPathToBIN = Base.getFilePath(strVariantBinPath).TrimEnd(trimChar);
                     var sEplanInstallPath = Base.getFilePath(sPathToBIN).TrimEnd(trimChar);
                     strPath = strPath.Replace("$(EPLAN)", sEplanInstallPath);
                 }
@@ -125,7 +124,7 @@ namespace ELogFileConfigTool
                 if (strPath.Contains("$(EPLAN)"))
                 {
                     var trimChar = '\\';
-                    var sPathToBIN = Base.getFilePath(sApExePath).TrimEnd(trimChar);
+                    var sPathToBIN = Base.getFilePath(strVariantBinPath).TrimEnd(trimChar);
                     var sEplanInstallPath = Base.getFilePath(sPathToBIN).TrimEnd(trimChar);
                     strPath = strPath.Replace("$(EPLAN)", sEplanInstallPath);
                 }
