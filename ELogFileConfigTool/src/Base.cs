@@ -190,7 +190,6 @@ namespace ELogFileConfigTool
                         break;
                     }
                 }
-                fileReader.Close();
 
                 // If no line matched, the loop ended with sline null, so null is returned.
                 sLogFileDirectoryRet = sline;
